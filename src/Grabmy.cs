@@ -51,8 +51,8 @@ namespace WindowsApplication1
 			try 
 			{
 				exe_name=Application.ExecutablePath;
-				exe_name=exe_name.Remove(exe_name.LastIndexOf(@"\"), exe_name.Length-exe_name.LastIndexOf(@"\"));
-				exe_name += "\\GrabMy.ini";
+				exe_name=exe_name.Remove(exe_name.LastIndexOf(Path.DirectorySeparatorChar), exe_name.Length-exe_name.LastIndexOf(Path.DirectorySeparatorChar));
+				exe_name += Path.DirectorySeparatorChar+"GrabMy.ini";
 				using (StreamReader sr = new StreamReader(exe_name))
 				{
 					while((path=sr.ReadLine())!= null)
@@ -445,7 +445,7 @@ namespace WindowsApplication1
 			RegistryKey softKey=Registry.CurrentUser.OpenSubKey("GrabMy");
 			search_key = (String)softKey.GetValue("path");
 			outString_temp=search_key;
-			int i=search_key.LastIndexOf(@"\", search_key.Length-1, search_key.Length);
+			int i=search_key.LastIndexOf(Path.DirectorySeparatorChar, search_key.Length-1, search_key.Length);
 			search_key = search_key.Remove(0, i+1);
 			search_key =search_key.Remove(search_key.Length-4,4);
 			if(outString_temp!="")
@@ -525,7 +525,7 @@ namespace WindowsApplication1
 				myname+=".my";
 				if(!File.Exists(myname))
 				{
-					SelectedIndex = myname.LastIndexOf(@"\", myname.Length-1, myname.Length);
+					SelectedIndex = myname.LastIndexOf(Path.DirectorySeparatorChar, myname.Length-1, myname.Length);
 					myname = myname.Remove(0, SelectedIndex+1);
 					myname =myname.Remove(myname.Length-3,3);
 					search_key=myname;
@@ -601,7 +601,7 @@ namespace WindowsApplication1
 							sw.WriteLine(review);
 							sw.Write("chain=\"Feature\",\"");
 							myname=checkedListBox1.SelectedItems[0].ToString();
-							SelectedIndex = myname.LastIndexOf(@"\", myname.Length-1, myname.Length);
+							SelectedIndex = myname.LastIndexOf(Path.DirectorySeparatorChar, myname.Length-1, myname.Length);
 							myname = myname.Remove(0, SelectedIndex+1);
 							sw.Write(myname);
 							sw.WriteLine("\"");
