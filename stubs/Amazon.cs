@@ -46,13 +46,14 @@ namespace Amazon
 					free.Start();
 					int port=((IPEndPoint)free.LocalEndpoint).Port;
 					free.Stop();
+					String url="http://127.0.0.1:"+port+"/";
 					HttpListener listener=new HttpListener();
-					listener.Prefixes.Add("http://127.0.0.1:"+port+"/");
+					listener.Prefixes.Add(url);
 					listener.Start();
 					Thread thread=new Thread(new ParameterizedThreadStart(Answer));
 					thread.IsBackground=true;
 					thread.Start(listener);
-					server="http://127.0.0.1:"+port+"/";
+					server=url;
 				}
 				return server;
 			}
