@@ -365,7 +365,10 @@ namespace WindowsApplication1
 		{
 			String outstring;
 			outstring=this.textBox1.Text;
-			this.folderBrowserDialog1.ShowDialog(this);
+			if(this.folderBrowserDialog1.ShowDialog(this)!=DialogResult.OK)
+			{
+				return;
+			}
 			this.textBox1.Text=folderBrowserDialog1.SelectedPath.ToString();
 			
 			
@@ -398,7 +401,7 @@ namespace WindowsApplication1
 					myname=strings_temp.Substring(0, strings_temp.Length-4);
 					myname+=".my";
 
-					if(!File.Exists(imgname) || !File.Exists(myname))
+					if((!File.Exists(imgname) || !File.Exists(myname)) && !checkedListBox1.Items.Contains(strings_temp))
 					{
 						checkedListBox1.Items.Add(strings_temp,true);
 					}					
@@ -444,6 +447,7 @@ namespace WindowsApplication1
 
 			RegistryKey softKey=Registry.CurrentUser.OpenSubKey("GrabMy");
 			search_key = (String)softKey.GetValue("path");
+			softKey.Close();
 			outString_temp=search_key;
 			int i=search_key.LastIndexOf(Path.DirectorySeparatorChar, search_key.Length-1, search_key.Length);
 			search_key = search_key.Remove(0, i+1);
@@ -468,18 +472,36 @@ namespace WindowsApplication1
 
 					strm = hwrp.GetResponseStream();
 					fs = File.Create(search_key , 100000);
+
+					do
+					{
+						bytes=strm.Read(byteBlob,0,99999);
+						fs.Write(byteBlob, 0, bytes);
+					}while(bytes!=0);
+					fs.Close();
+					fs = null;
 				}
 				catch(WebException)
 				{
 					return;
 				}
-
-				do
+				catch(IOException)
 				{
-					bytes=strm.Read(byteBlob,0,99999);
-					fs.Write(byteBlob, 0, bytes);
-				}while(bytes!=0);
-				fs.Close();
+					return;
+				}
+				finally
+				{
+					// close the response, and drop a poster whose download broke off
+					if(strm!=null)
+					{
+						strm.Close();
+					}
+					if(fs!=null)
+					{
+						fs.Close();
+						File.Delete(search_key);
+					}
+				}
 			}
 		}
 
@@ -496,6 +518,10 @@ namespace WindowsApplication1
 
 			for(i=0;i<checkedListBox1.Items.Count;i++)
 			{
+				if(!checkedListBox1.GetItemChecked(i))
+				{
+					continue;
+				}
                 checkedListBox1.SetSelected(i, true);
 				myname=checkedListBox1.SelectedItems[0].ToString();
 
@@ -508,6 +534,7 @@ namespace WindowsApplication1
 				{
 					RegistryKey softKey=Registry.CurrentUser.CreateSubKey("GrabMy");
 					softKey.SetValue("path", myname);
+					softKey.Close();
 
 					Thread thread = new Thread(new ThreadStart(
 						ThreadProc));
@@ -558,6 +585,10 @@ namespace WindowsApplication1
 							{
 								sw.WriteLine(storylines[0]);
 							}
+							else
+							{
+								sw.WriteLine();
+							}
 							if(checkTag.Checked)
 							{
 								sw.Write("subtitle=");
@@ -592,7 +623,7 @@ namespace WindowsApplication1
 
 							if(checkRating.Checked)
 							{
-								sw.Write("rating=");
+								sw.Write("rating=\"");
 								sw.Write(rating);
 								sw.WriteLine("\"");
 							}

@@ -98,11 +98,11 @@ namespace IMDb
 		}
 
 		/// <summary>
-		/// The plot, a paragraph to a string.
+		/// The plot, a paragraph to a string; none where the movie has no plot.
 		/// </summary>
 		public String[] GetPlotLongArray()
 		{
-			return fields[9].Split('|');
+			return fields[9].Split(new char[] {'|'}, StringSplitOptions.RemoveEmptyEntries);
 		}
 	}
 }

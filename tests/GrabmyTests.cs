@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
+using Amazon;
 using WindowsApplication1;
 using Xunit;
 
@@ -51,7 +55,7 @@ namespace GrabMy.Tests
 		}
 
 		/// <summary>
-		/// Types the folder in the path box and presses Enter, then gets the movie info.
+		/// Types the folder in the path box and presses Enter, unchecks Casablanca, then gets the movie info.
 		/// </summary>
 		private Grabmy GetMovieInfo(bool cast)
 		{
@@ -59,6 +63,11 @@ namespace GrabMy.Tests
 			((CheckBox)Field(form, "checkCast")).Checked=cast;
 			((TextBox)Field(form, "textBox1")).Text=folder;
 			Call(form, "textBox1_KeyUp", null, new KeyEventArgs(Keys.Enter));
+			CheckedListBox list=(CheckedListBox)Field(form, "checkedListBox1");
+			for(int i=0;i<list.Items.Count;i++)
+			{
+				list.SetItemChecked(i, !list.Items[i].ToString().Contains("Casablanca"));
+			}
 			Call(form, "button2_Click", null, EventArgs.Empty);
 			return form;
 		}
@@ -134,7 +143,7 @@ namespace GrabMy.Tests
 				{
 					foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray())
 					{
-						dialog.Close();
+						dialog.DialogResult=DialogResult.OK;
 					}
 				};
 				close.Start();
@@ -149,10 +158,43 @@ namespace GrabMy.Tests
 		{
 			Movie("The Matrix.avi");
 			Movie("Nobody Knows This.avi");
+			Movie("Casablanca.avi");
 			GetMovieInfo(true).Dispose();
 			String poster=Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "posters", "The Matrix.jpg");
 			Assert.Equal(File.ReadAllBytes(poster), File.ReadAllBytes(Path.Combine(folder, "The Matrix.jpg")));
 			Assert.False(File.Exists(Path.Combine(folder, "Nobody Knows This.jpg")));
+			Assert.False(File.Exists(Path.Combine(folder, "Casablanca.jpg")) || File.Exists(Path.Combine(folder, "Casablanca.my")));
+		}
+
+		[Fact]
+		public void GetMovieInfoKeepsNoPosterWhoseDownloadBreaksOff()
+		{
+			Movie("The Matrix.avi");
+			FieldInfo server=typeof(AmazonClass).GetField("server", BindingFlags.NonPublic | BindingFlags.Static);
+			Object served=server.GetValue(null);
+			TcpListener broken=new TcpListener(IPAddress.Loopback, 0);
+			broken.Start();
+			server.SetValue(null, "http://127.0.0.1:"+((IPEndPoint)broken.LocalEndpoint).Port+"/");
+			new System.Threading.Thread(delegate()
+			{
+				using (TcpClient client=broken.AcceptTcpClient())
+				{
+					byte[] part=Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n400\r\nJFIF");
+					client.GetStream().Read(new byte[4096], 0, 4096);
+					client.GetStream().Write(part, 0, part.Length);
+				}
+			}).Start();
+			try
+			{
+				GetMovieInfo(true).Dispose();
+			}
+			finally
+			{
+				server.SetValue(null, served);
+				broken.Stop();
+			}
+			Assert.False(File.Exists(Path.Combine(folder, "The Matrix.jpg")));
+			Assert.True(File.Exists(Path.Combine(folder, "The Matrix.my")));
 		}
 
 		[Theory]
@@ -161,6 +203,7 @@ namespace GrabMy.Tests
 		public void GetMovieInfoWritesTheInfoFilesOfTheFoundMovies(bool cast)
 		{
 			Movie("alien.avi");
+			Movie("metropolis.avi");
 			Movie("Nobody Knows This.avi");
 			GetMovieInfo(cast).Dispose();
 			String[] written=File.ReadAllLines(Path.Combine(folder, "alien.my"));
@@ -168,9 +211,10 @@ namespace GrabMy.Tests
 				"overview=The crew of a space freighter answers a distress call and takes a deadly creature aboard.",
 				"subtitle=In space no one can hear you scream.", "produced=1979", "duration=117 min",
 				"category=\"Genre\",\"Horror\",\"Sci-Fi\"", "people=\"Actors\",\"Sigourney Weaver\",\"Tom Skerritt\",\"John Hurt\"",
-				"category=\"Director\",\"Ridley Scott\"", "review=Slow, tense and frightening.", "chain=\"Feature\",\"alien.avi\"" };
-			Assert.Equal(expected.Where(line => cast || !line.StartsWith("people=")), written.Where(line => !line.StartsWith("rating=")));
-			Assert.StartsWith("rating=8.5", written.Single(line => line.StartsWith("rating=")));
+				"category=\"Director\",\"Ridley Scott\"", "rating=\"8.5\"", "review=Slow, tense and frightening.", "chain=\"Feature\",\"alien.avi\"" };
+			Assert.Equal(expected.Where(line => cast || !line.StartsWith("people=")), written);
+			Assert.Equal(new String[] { "title=Metropolis", "overview=", "subtitle=A city of tomorrow." },
+				File.ReadAllLines(Path.Combine(folder, "metropolis.my")).Skip(1).Take(3));
 			Assert.False(File.Exists(Path.Combine(folder, "Nobody Knows This.my")));
 		}
 	}
