@@ -161,16 +161,16 @@ namespace WindowsApplication1
 
 			this.textBox1.Text="";
 
-			String[] sstr_array=(String[])pathlist.ToArray(typeof(System.String));
+			String[] paths=(String[])pathlist.ToArray(typeof(System.String));
 			for(int i=0; i<pathlist.Count;i++)
 			{
-				this.textBox1.Text += sstr_array[i];
+				this.textBox1.Text += paths[i];
 				if((pathlist.Count>1)&&(i<pathlist.Count-1))
 				{
 				    this.textBox1.Text +=";";
 				}
 
-				recurse_load_file_names(sstr_array[i]);
+				recurse_load_file_names(paths[i]);
 			}
 		}
 
@@ -385,29 +385,27 @@ namespace WindowsApplication1
 		{
 			try 
 			{
-				String[] strings = System.IO.Directory.GetFiles(path,"*.avi");
-		        String[] s_array = System.IO.Directory.GetDirectories(path);
+				String[] movies = System.IO.Directory.GetFiles(path,"*.avi");
+		        String[] directories = System.IO.Directory.GetDirectories(path);
 				
 				String imgname;
 				String myname;
 
-				foreach (String strings_temp in strings)
+				foreach (String movie in movies)
 				{
-					imgname=strings_temp;
-					imgname=strings_temp.Substring(0, strings_temp.Length-4);
+					imgname=movie.Substring(0, movie.Length-4);
 					imgname+=".jpg";
 
-					myname=strings_temp;
-					myname=strings_temp.Substring(0, strings_temp.Length-4);
+					myname=movie.Substring(0, movie.Length-4);
 					myname+=".my";
 
-					if((!File.Exists(imgname) || !File.Exists(myname)) && !checkedListBox1.Items.Contains(strings_temp))
+					if((!File.Exists(imgname) || !File.Exists(myname)) && !checkedListBox1.Items.Contains(movie))
 					{
-						checkedListBox1.Items.Add(strings_temp,true);
+						checkedListBox1.Items.Add(movie,true);
 					}					
 				}
 
-				foreach (String directory in s_array)
+				foreach (String directory in directories)
 				{
 					recurse_load_file_names(directory);
 				}
