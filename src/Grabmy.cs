@@ -363,13 +363,11 @@ namespace WindowsApplication1
 
 		private void button1_Click(object sender, System.EventArgs e)
 		{
-			String outstring;
-			outstring=this.textBox1.Text;
 			if(this.folderBrowserDialog1.ShowDialog(this)!=DialogResult.OK)
 			{
 				return;
 			}
-			this.textBox1.Text=folderBrowserDialog1.SelectedPath.ToString();
+			this.textBox1.Text=folderBrowserDialog1.SelectedPath;
 			
 			
 			recurse_load_file_names(this.textBox1.Text);
@@ -510,9 +508,6 @@ namespace WindowsApplication1
 			String search_key;
 			int i;
 			int SelectedIndex;
-			System.Byte[] byteBlob = new System.Byte[100000];
-			byteBlob.Initialize();
-			AmazonClass amazonc=new AmazonClass();
 
 			for(i=0;i<checkedListBox1.Items.Count;i++)
 			{
@@ -521,7 +516,6 @@ namespace WindowsApplication1
 					continue;
 				}
                 checkedListBox1.SetSelected(i, true);
-				myname=checkedListBox1.SelectedItems[0].ToString();
 
 				// make image url
 				myname=checkedListBox1.SelectedItems[0].ToString();
