@@ -433,10 +433,9 @@ namespace WindowsApplication1
 			AmazonClass amazonc=new AmazonClass();
 
 			String search_key;
-			search_key="test";
-			String outString;
-			outString=null;
-			String outString_temp;
+			String poster_url;
+			poster_url=null;
+			String poster_file;
 
 			Stream strm = null;
 			FileStream fs = null;
@@ -444,21 +443,21 @@ namespace WindowsApplication1
 			RegistryKey softKey=Registry.CurrentUser.OpenSubKey("GrabMy");
 			search_key = (String)softKey.GetValue("path");
 			softKey.Close();
-			outString_temp=search_key;
+			poster_file=search_key;
 			int i=search_key.LastIndexOf(Path.DirectorySeparatorChar, search_key.Length-1, search_key.Length);
 			search_key = search_key.Remove(0, i+1);
 			search_key =search_key.Remove(search_key.Length-4,4);
-			if(outString_temp!="")
+			if(poster_file!="")
 			{
-				outString=amazonc.GetAmazonPosterUrl(search_key);
+				poster_url=amazonc.GetAmazonPosterUrl(search_key);
 			}
-			if(outString!="")
+			if(poster_url!="")
 			{
-				search_key=outString_temp;
+				search_key=poster_file;
 				search_key=search_key.Remove(search_key.Length-4,4);
 				search_key+=".jpg";
 
-				HttpWebRequest hwrq = (HttpWebRequest) WebRequest.Create(outString);
+				HttpWebRequest hwrq = (HttpWebRequest) WebRequest.Create(poster_url);
 				hwrq.Timeout=25000;
 				// Add a user agent header in case the requested URI contains a query.
 				hwrq.UserAgent =@"Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1)";
@@ -505,9 +504,8 @@ namespace WindowsApplication1
 		private void button2_Click(object sender, System.EventArgs e)
 		{
 			String myname;
-			String search_key;
 			int i;
-			int SelectedIndex;
+			int last_separator;
 
 			for(i=0;i<checkedListBox1.Items.Count;i++)
 			{
@@ -544,11 +542,10 @@ namespace WindowsApplication1
 				myname+=".my";
 				if(!File.Exists(myname))
 				{
-					SelectedIndex = myname.LastIndexOf(Path.DirectorySeparatorChar, myname.Length-1, myname.Length);
-					myname = myname.Remove(0, SelectedIndex+1);
+					last_separator = myname.LastIndexOf(Path.DirectorySeparatorChar, myname.Length-1, myname.Length);
+					myname = myname.Remove(0, last_separator+1);
 					myname =myname.Remove(myname.Length-3,3);
-					search_key=myname;
-					IMDb.IMDb _imdb= new IMDb.IMDb(search_key,false,true,10000);
+					IMDb.IMDb _imdb= new IMDb.IMDb(myname,false,true,10000);
 					IMDb.IMDb _movie = _imdb.GetFirstChoice();
 
 					if ( _movie != null ) 
@@ -624,8 +621,8 @@ namespace WindowsApplication1
 							sw.WriteLine(review);
 							sw.Write("chain=\"Feature\",\"");
 							myname=checkedListBox1.SelectedItems[0].ToString();
-							SelectedIndex = myname.LastIndexOf(Path.DirectorySeparatorChar, myname.Length-1, myname.Length);
-							myname = myname.Remove(0, SelectedIndex+1);
+							last_separator = myname.LastIndexOf(Path.DirectorySeparatorChar, myname.Length-1, myname.Length);
+							myname = myname.Remove(0, last_separator+1);
 							sw.Write(myname);
 							sw.WriteLine("\"");
 						}
